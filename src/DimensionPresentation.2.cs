@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace Stencil
 {
     public enum DimensionAnnotation { Hidden, Both, Craft, Reference }

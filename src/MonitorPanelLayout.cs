@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace Stencil
 {
     public enum MonitorBackground { Solid, Transparent, Blueprint, Image }

@@ -61,7 +61,7 @@ internal sealed class TrayAppearance : IDisposable
             uint dpi = tray != 0 ? GetDpiForWindow(tray) : 0u;
             // Falls back to the dispatcher's DPI, never below 96, when the taskbar window is
             // missing or reports 0.
-            if (dpi == 0) dpi = (uint)Math.Max(96, _dispatcher.DeviceDpi);
+            if (dpi == 0) dpi = (uint)Math.Max(96, _dispatcher.Dpi());
             int size = Math.Clamp(GetSystemMetricsForDpi(49 /* SM_CXSMICON */, dpi), 16, 256);
             // Skips reloading when the variant and size are unchanged, which keeps the two-second
             // poll cheap.

@@ -152,8 +152,8 @@ internal class Api(string server, string code)
             // old part would double the head, so it is rewritten from zero.
             if (have > 0 && resp.StatusCode != HttpStatusCode.PartialContent) have = 0;
 
-            await using var src = await resp.Content.ReadAsStreamAsync(ct);
-            await using var dst = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
+            using var src = await resp.Content.ReadAsStreamAsync(ct);
+            using var dst = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
                 FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
 
             var buf = new byte[64 * 1024];
@@ -202,7 +202,7 @@ internal class Api(string server, string code)
 
     public static async Task<string> Sha256(string path, CancellationToken ct = default)
     {
-        await using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20, useAsync: true);
+        using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20, useAsync: true);
         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(f, ct);
         // Lowercase hex is produced so it compares equal to the sha256 string passed into
         // Download.

@@ -204,7 +204,7 @@ partial class Controller
         Changed?.Invoke();
     }
 
-    public async Task Refresh(bool auto)
+    public async Task Refresh(bool interactive = false)
     {
         // Without a key the server is never contacted, and a refresh already in progress is not
         // run a second time.
@@ -215,7 +215,7 @@ partial class Controller
             var c = await MakeApi().GetCatalog(_cts.Token);
             await AcceptCatalog(c);
             // Автообновление — только при фоновом обновлении каталога.
-            if (auto) await AutoUpdate();
+            if (!interactive) await AutoUpdate();
         }
         catch (ApiException e) { SetError(e); Log.Write("каталог: " + e.Message); }
         finally { Refreshing = false; Changed?.Invoke(); }
@@ -433,6 +433,47 @@ partial class Controller
             if (await RunOne(it, false)) done.Add(it.LocalTitle);
         }
         return done;
+    }
+
+    /// Установка одной позиции, уже стоящей в Busy как «queued»: ждёт своей очереди,
+    /// показывает ход, ошибку кладёт в ItemErrors. true — поставлено.
+    async Task<bool> RunOne(CatalogItem item, bool adopt)
+    {
+        var id = item.Id!;
+        await _queue.WaitAsync();
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+        try
+        {
+            lock (Busy)
+            {
+                if (_cancelled.Contains(id)) return false;   // отменили, пока ждал очереди
+                _itemCts[id] = cts;
+            }
+            var progress = new Progress<Progress>(p =>
+            {
+                lock (Busy) { if (Busy.ContainsKey(id)) Busy[id] = p; }
+                ProgressChanged?.Invoke(id, p);
+            });
+            await _installer.Install(MakeApi(), item, progress, cts.Token, adopt);
+            ItemErrors.Remove(id);
+            return true;
+        }
+        catch (OperationCanceledException) { Log.Write("отменено: " + id); return false; }
+        catch (Exception e) when (e is ApiException or IOException or UnauthorizedAccessException
+            or InvalidDataException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            ItemErrors[id] = e.Message;
+            Log.Write("не установлен " + id + ": " + e.Message);
+            Notify?.Invoke(item.LocalTitle ?? id, e.Message, true);
+            return false;
+        }
+        finally
+        {
+            lock (Busy) { Busy.Remove(id); _itemCts.Remove(id); _cancelled.Remove(id); }
+            cts.Dispose();
+            _queue.Release();
+            Changed?.Invoke();
+        }
     }
 
     public void Cancel(string id)

@@ -127,7 +127,7 @@ internal static class Diagnostics
             if (!File.Exists(VsCodeSettingsFile)) return new();
             var m = Regex.Match(File.ReadAllText(VsCodeSettingsFile), @"""remote\.SSH\.remotePlatform""\s*:\s*\{([^}]*)\}");
             // Collects the keys of the remotePlatform object. The match ends at the first '}'.
-            return m.Success ? Regex.Matches(m.Groups[1].Value, @"""([^""]+)""\s*:").Select(x => x.Groups[1].Value).ToList() : new();
+            return m.Success ? Regex.Matches(m.Groups[1].Value, @"""([^""]+)""\s*:").Cast<Match>().Select(x => x.Groups[1].Value).ToList() : new();
         }
         catch (IOException) { return new(); }
     }

@@ -53,7 +53,7 @@ internal static class Env
         // The raw id is trimmed, lowercased and prefixed before hashing so the result differs from
         // a plain hash of it; only the first 16 bytes are kept, giving 32 lowercase hex
         // characters.
-        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("stencil-device:" + raw.Trim().ToLowerInvariant()))[..16]).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("stencil-device:" + raw.Trim().ToLowerInvariant())).AsSpan(0, 16)).ToLowerInvariant();
     }
 
     public static string AppDir => Path.Combine(Local, AppName);
@@ -75,7 +75,7 @@ internal static class Env
     public static string FilesDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AppName);
 
     /// <summary>Путь к этому .exe.</summary>
-    public static string? ExePath => Environment.ProcessPath;
+    public static string? ExePath => System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Environment.ProcessPath;
 
     /// <summary>Версия приложения — из сборки (major.minor.build), без ревизии, build не меньше 0.</summary>
     public static Version AppVersion

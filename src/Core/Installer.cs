@@ -573,7 +573,7 @@ class Installer(AppState state)
         }
         var tg = TargetOf(inst);
         if (tg is not null)
-            await tg.Write(SkillName(inst), new() { [rel] = orig });
+            await tg.Write(SkillName(inst), new Dictionary<string, string> { [rel] = orig });
         else
         {
             var dst = Path.Combine(inst.Path, rel);

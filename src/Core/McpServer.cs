@@ -133,7 +133,7 @@ internal static class AgentPipe
             // открывать новый запрос и иначе видел бы отказ
             _ = Task.Run(async () =>
             {
-                await using var _ = pipe;
+                using var _ = pipe;
                 try
                 {
                     // leaveOpen is set because the pipe is disposed by the await using above, not

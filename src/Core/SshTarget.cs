@@ -22,9 +22,9 @@ internal class SshTarget : SkillTarget
 
     public SshTarget(string host, string root = "$HOME/.claude/skills",
         Func<string, byte[]?, Task<(int exit, string stdout, string stderr)>>? run = null,
-        string sharedRoot = "$HOME/.agents/skills")
+        string shared = "$HOME/.agents/skills")
     {
-        _host = host; _root = root; _sharedRoot = sharedRoot;
+        _host = host; _root = root; _sharedRoot = shared;
         // The runner can be injected, so scripts can be checked without a real connection.
         _run = run ?? ((script, input) => Ssh(host, script, input));
     }
@@ -66,7 +66,7 @@ internal class SshTarget : SkillTarget
     }
 
     public static async Task<(int exit, string stdout, string stderr)> Ssh(
-        string host, string script, byte[]? input, int timeoutSec = 120)
+        string host, string script, byte[]? input = null, int timeout = 120)
     {
         string sshPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "OpenSSH", "ssh.exe");
         if (!File.Exists(sshPath)) sshPath = "ssh";
@@ -84,7 +84,7 @@ internal class SshTarget : SkillTarget
         // с растущей задержкой, конечное число повторов.
         for (int attempt = 1; ; attempt++)
         {
-            var r = await RunProcess(psi, input, timeoutSec);
+            var r = await RunProcess(psi, input, timeout);
             // Exit 255 is ssh's own failure code. A remote script that exits with another code is
             // never retried. Delays are 3 s and then 6 s, so there are at most three runs.
             if (r.exit != 255 || attempt == 3 || !IsTransient(r.stderr)) return r;

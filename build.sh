@@ -1,0 +1,10 @@
+#!/bin/bash
+# Builds Stencil.exe and the stand-ins, then runs the tests under Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+for lib in user32 shell32; do gcc -shared -fPIC -o /usr/local/lib/lib$lib.so stubs/native/$lib.c; done
+ldconfig
+dotnet build Stencil.csproj
+dotnet build tests/Stencil.Tests
+export MONO_IOMAP=all
+xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests/Stencil.Tests --no-build

@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Method)] sealed class ModuleInitializerAttribute : Attribute { } }
+
+namespace Stencil.Tests
+{
+
+/// <summary>Every test runs with its own HOME, so Stencil's folders and the clients' configs are the test's.</summary>
+static class TestHome
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "stencil-tests-" + Process.GetCurrentProcess().Id);
+
+    [ModuleInitializer]
+    internal static void Init() => Use(Fresh("home"));
+
+    public static string Fresh(string name)
+    {
+        var dir = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static void Use(string home)
+    {
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+    }
+
+    public static string Exe => Path.Combine(Path.GetDirectoryName(typeof(TestHome).Assembly.Location)!, "Stencil.exe");
+
+    /// <summary>Stencil.exe under mono with the given HOME.</summary>
+    public static Process Start(string exe, string home, string args, bool redirect = false)
+    {
+        var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
+        {
+            UseShellExecute = false, RedirectStandardInput = redirect, RedirectStandardOutput = redirect,
+        };
+        psi.EnvironmentVariables["HOME"] = home;
+        return Process.Start(psi)!;
+    }
+
+    /// <summary>Ends every Stencil started from this HOME.</summary>
+    public static void Kill(string home) => Process.Start("pkill", $"-f \"{home}\"")!.WaitForExit();
+
+    public static bool Wait(Func<bool> done, int seconds = 30)
+    {
+        for (var i = 0; i < seconds * 10; i++) { if (done()) return true; Thread.Sleep(100); }
+        return done();
+    }
+}
+}
