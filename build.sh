@@ -7,4 +7,6 @@ ldconfig
 dotnet build Stencil.csproj
 dotnet build tests/Stencil.Tests
 export MONO_IOMAP=all
-xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests/Stencil.Tests --no-build
+# The tests get a HOME of their own: Stencil writes its folders and the clients' configs there.
+test_home=$(mktemp -d)
+HOME=$test_home DOTNET_CLI_HOME=$HOME xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests/Stencil.Tests --no-build

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
-namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Method)] sealed class ModuleInitializerAttribute : Attribute { } }
-
 namespace Stencil.Tests
 {
 
@@ -21,11 +19,17 @@ static class TestHome
         return dir;
     }
 
+    /// <summary>
+    /// Mono reads HOME once per process, so in-process tests share the run's HOME (a temporary folder, see
+    /// build.sh) and get fresh data and config folders; the user folders under HOME are cleared.
+    /// </summary>
     public static void Use(string home)
     {
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        foreach (var dir in new[] { ".claude", ".codex", ".agents", ".vscode", "Documents" })
+            if (Directory.Exists(Path.Combine(Env.Home, dir))) Directory.Delete(Path.Combine(Env.Home, dir), true);
+        File.Delete(Path.Combine(Env.Home, ".claude.json"));
     }
 
     public static string Exe => Path.Combine(Path.GetDirectoryName(typeof(TestHome).Assembly.Location)!, "Stencil.exe");
@@ -38,6 +42,8 @@ static class TestHome
             UseShellExecute = false, RedirectStandardInput = redirect, RedirectStandardOutput = redirect,
         };
         psi.EnvironmentVariables["HOME"] = home;
+        psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
         return Process.Start(psi)!;
     }
 
