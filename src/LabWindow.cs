@@ -22,7 +22,7 @@ internal class LabWindow : Form
     readonly List<(Control Control, string Key)> _texts = new();
     readonly List<(ColumnHeader Column, string Key)> _columns = new();
     readonly TabControl _tabs = new() { Dock = DockStyle.Fill };
-    readonly Label _toast = new() { Dock = DockStyle.Bottom, Height = 40, Visible = false, Padding = new Padding(6) };
+    readonly Label _toast = new() { Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, Visible = false, Padding = new Padding(6) };
     readonly System.Windows.Forms.Timer _toastTimer = new() { Interval = 8000 };
     bool _painting;
 
@@ -57,7 +57,7 @@ internal class LabWindow : Form
     {
         _ctl = ctl;
         Text = "Stencil";
-        Size = new Size(980, 640);
+        Size = new Size(1100, 680);
         StartPosition = FormStartPosition.CenterScreen;
         Icon = AppIcon;
         Controls.Add(_tabs);
@@ -83,7 +83,9 @@ internal class LabWindow : Form
     {
         _toast.Text = title + (string.IsNullOrEmpty(text) ? "" : ": " + text);
         _toast.BackColor = important ? Color.MistyRose : Color.Honeydew;
+        _toast.SetBounds(0, ClientSize.Height - 40, ClientSize.Width, 40);
         _toast.Visible = true;
+        _toast.BringToFront();
         _toastTimer.Stop(); _toastTimer.Start();
     }
 
@@ -131,11 +133,11 @@ internal class LabWindow : Form
         _moveKey.AutoSize = _launcher.AutoSize = _logout.AutoSize = true;
         bar.Controls.AddRange([_status, Btn("w.refresh", () => _ctl.Refresh(true)), Btn("w.updateAll", UpdateAll),
             Named(_logout, "w.logout"), Named(_moveKey, "w.moveKey"), _launcher]);
-        Columns(_items, ("w.col.title", 300), ("w.col.kind", 140), ("w.col.installed", 90), ("w.col.latest", 90), ("w.col.state", 220));
+        Columns(_items, ("w.col.title", 200), ("w.col.kind", 130), ("w.col.installed", 70), ("w.col.latest", 70), ("w.col.state", 170));
         _items.SelectedIndexChanged += (_, _) => ShowDetails();
         var buttons = Bar(DockStyle.Bottom);
         buttons.Controls.AddRange([Btn("w.install", Install), Btn("w.remove", Remove), Btn("w.cancel", Cancel), Btn("w.save", SaveFile)]);
-        var split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(960, 500), SplitterDistance = 560 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(1080, 500), SplitterDistance = 660 };
         split.Panel1.Controls.Add(_items);
         split.Panel2.Controls.Add(_details);
         split.Panel2.Controls.Add(buttons);
@@ -272,8 +274,8 @@ internal class LabWindow : Form
     string StatusLine()
     {
         if (_ctl.Refreshing) return L.T("w.refreshing");
-        if (!_ctl.HasCode) return L.T("w.noKey");
         if (_ctl.Error != null) return _ctl.Error + (_ctl.MoveAfter != null && _ctl.ErrorKind != "move_too_soon" ? " " + L.T("w.moveAfter", _ctl.MoveAfter) : "");
+        if (!_ctl.HasCode) return L.T("w.noKey");
         if (_ctl.LauncherBusy) return L.T("w.launcherBusy");
         return _ctl.Online ? L.T("w.online", _ctl.CatalogAt.ToLocalTime().ToString("t")) : L.T("w.cached");
     }
@@ -361,6 +363,7 @@ internal class LabWindow : Form
         using var dialog = new SaveFileDialog { FileName = Path.GetFileName(i.LangFile) };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         await _ctl.SaveItem(i.Id!, dialog.FileName);
+        Repaint();
         Toast(i.LocalTitle ?? i.Id!, L.T("w.saved", dialog.FileName), false);
     }
 
