@@ -17,8 +17,9 @@ internal static class Program
         if (args.Contains("mcp"))
         {
             // MCP stdio для Claude: каждый вызов уходит в работающий Stencil; нет его — запускаем.
-            McpServer.Run(Console.OpenStandardInput(), Console.OpenStandardOutput(), (tool, a) => AgentPipe.Call(tool, a,
-                () => Process.Start(new ProcessStartInfo(Env.ExePath!, "--agent") { UseShellExecute = false }))).GetAwaiter().GetResult();
+            L.Apply(AppState.Load().Language);
+            McpServer.Run(Console.OpenStandardInput(), Console.OpenStandardOutput(),
+                (tool, a) => AgentPipe.Call(tool, a, StartHost)).GetAwaiter().GetResult();
             return;
         }
         Application.EnableVisualStyles();
@@ -36,6 +37,14 @@ internal static class Program
         new Thread(() => Listen(context)) { IsBackground = true }.Start();
         Application.Run(context);
         ReleaseSingleInstance();
+    }
+
+    /// <summary>Stencil для вызовов агента: скрытый, не закрывается сам. Потоки клиента MCP ему не достаются,
+    /// иначе клиент не дождётся их конца.</summary>
+    static void StartHost()
+    {
+        using var host = Process.Start(new ProcessStartInfo(Env.ExePath!, "--agent")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
     }
 
     /// <summary>true — этот процесс теперь единственный; иначе работающему Stencil передано слово:
