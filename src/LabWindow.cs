@@ -158,7 +158,9 @@ internal class LabWindow : Form
         Columns(_found, ("w.col.title", 300), ("w.col.where", 200), ("w.col.path", 300));
         _mcp.ItemCheck += (_, e) =>
         {
-            if (!_painting && _mcp.Items[e.Index] is Choice c) McpSetRequested?.Invoke(c.Value, e.NewValue == CheckState.Checked);
+            // После щелчка: список перечитывается, когда переключение уже закончено.
+            if (!_painting && _mcp.Items[e.Index] is Choice c)
+                BeginInvoke(new Action(() => McpSetRequested?.Invoke(c.Value, e.NewValue == CheckState.Checked)));
         };
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
         split.Panel1.Controls.Add(_analysis);
@@ -369,7 +371,11 @@ internal class LabWindow : Form
 
     // --- Claude ---
 
-    sealed record Choice(string Value, string Title) { public override string ToString() => Title; }
+    sealed class Choice(string value, string title)
+    {
+        public string Value => value;
+        public override string ToString() => title;
+    }
 
     void FillHosts()
     {
@@ -426,11 +432,11 @@ internal class LabWindow : Form
         {
             _mcp.Items.Clear();
             foreach (var c in clients.Where(c => c.Available))
-                _mcp.Items.Add(new Choice(c.Id, L.T("w.mcpFor", c.Name)), c.Connected || on.Contains(c.Id));
+                _mcp.SetItemChecked(_mcp.Items.Add(new Choice(c.Id, L.T("w.mcpFor", c.Name))), c.Connected || on.Contains(c.Id));
             if (SkillTarget.IsRemote(_ctl.State.ClaudeWhere))
             {
                 var id = ClaudeConnect.ServerClient(_ctl.State.ClaudeWhere![4..]);
-                _mcp.Items.Add(new Choice(id, L.T("w.mcpFor", _ctl.State.ClaudeWhere[4..])), on.Contains(id));
+                _mcp.SetItemChecked(_mcp.Items.Add(new Choice(id, L.T("w.mcpFor", _ctl.State.ClaudeWhere[4..]))), on.Contains(id));
             }
         }
         finally { _painting = false; }
