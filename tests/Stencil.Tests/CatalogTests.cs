@@ -83,6 +83,7 @@ public class CatalogTests
         await ctl.Install("skill");
         Assert.Equal(["helper", "skill"], ctl.State.Installed.Keys.OrderBy(k => k));
         Assert.True(File.Exists(Skills("skill", "scripts/local_settings.json")));  // its setup step ran
+        Assert.True(File.Exists(Path.Combine(Env.Home, ".agents", "skills", "skill", "SKILL.md")));   // shared with other agents
         Assert.True(TestHome.Wait(() => { lock (stages) return stages.Contains("skill:done"); }, 5));
 
         File.WriteAllText(Skills("skill"), "# Skill\n## Use\nmy use\n## Keep\nsame\n");
@@ -198,5 +199,27 @@ public class CatalogTests
             Assert.Equal(File.ReadAllBytes(TestHome.Exe), File.ReadAllBytes(Path.Combine(dir, "Stencil.exe")));
         }
         finally { TestHome.Kill(home); }
+    }
+
+    [Fact]
+    public async Task Skills_found_in_the_user_folder_and_in_projects_are_listed_and_the_users_adopted()
+    {
+        using var shop = new Shop();
+        shop.Item("found", 1, new() { ["SKILL.md"] = "# Found\n" });
+        TestHome.Use(TestHome.Fresh("found"));
+        var project = TestHome.Fresh("project");
+        Directory.CreateDirectory(Path.Combine(project, ".claude", "skills", "found"));
+        File.WriteAllText(Path.Combine(project, ".claude", "skills", "found", "SKILL.md"), "# Found\n");
+        Directory.CreateDirectory(Path.GetDirectoryName(Skills("found"))!);
+        File.WriteAllText(Skills("found"), "# Mine\n");
+        File.WriteAllText(Path.Combine(Env.Home, ".claude.json"), new JsonObject { ["projects"] = new JsonObject { [project] = new JsonObject() } }.ToJsonString());
+        new AppState { Server = shop.Url }.Save();
+        var ctl = new Controller();
+        Assert.True(await ctl.SetCode(Shop.Code));
+        Assert.True(TestHome.Wait(() => ctl.Found.Count == 2, 10));
+        Assert.Equal([(L.T("found.user"), true), (Path.GetFileName(project), false)], ctl.Found.Select(f => (f.Where, f.Adoptable)));
+        await ctl.Adopt(ctl.Found.Where(f => f.Adoptable).Select(f => f.Id));
+        Assert.True(ctl.State.Installed.ContainsKey("found"));
+        Assert.Equal("# Mine\n", File.ReadAllText(Skills("found")));
     }
 }
