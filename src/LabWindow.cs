@@ -116,8 +116,8 @@ internal class LabWindow : Form
     TabPage Page(string key, params Control[] controls)
     {
         var page = Named(new TabPage(), key);
-        // Fill-элемент добавляется первым, чтобы полосы сверху и снизу его не перекрывали.
-        for (var i = controls.Length - 1; i >= 0; i--) page.Controls.Add(controls[i]);
+        // Fill-элемент добавляется первым: он раскладывается последним, и полосы сверху и снизу его не перекрывают.
+        page.Controls.AddRange(controls);
         _tabs.TabPages.Add(page);
         return page;
     }

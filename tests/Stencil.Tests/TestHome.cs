@@ -27,7 +27,7 @@ static class TestHome
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        foreach (var dir in new[] { ".claude", ".codex", ".agents", ".vscode", "Documents" })
+        foreach (var dir in new[] { ".claude", ".codex", ".agents", ".vscode", ".ssh", "Documents" })
             if (Directory.Exists(Path.Combine(Env.Home, dir))) Directory.Delete(Path.Combine(Env.Home, dir), true);
         File.Delete(Path.Combine(Env.Home, ".claude.json"));
     }
