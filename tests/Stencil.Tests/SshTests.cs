@@ -120,4 +120,23 @@ public class SshTests(SshHost host)
         Assert.Equal(Shop.Sha("text"), tree["it's a skill"].Files["notes/it's here.md"]);
         Assert.False(tree["none"].Exists);
     }
+
+    [Fact]
+    public async Task Workshop_and_my_edits_work_on_the_host()
+    {
+        using var shop = new Shop();
+        shop.Item("writer", 1, new() { ["SKILL.md"] = "# W\n" });
+        var ctl = await OnHost(shop);
+        await ctl.Install("writer");
+        await ctl.NewSkill("remote-one", "On the host");
+        Assert.Contains("description: On the host", File.ReadAllText(host.Remote(".claude/skills/remote-one/SKILL.md")));
+        await ctl.SaveSkillFile("writer", "SKILL.md", "# Mine\n");
+        var (ours, others) = await ctl.Workshop();
+        Assert.True(Assert.Single(ours).Files.Single(f => f.Path == "SKILL.md").Edited);
+        Assert.Equal(["remote-one"], others.Select(s => s.Name));
+        Assert.Equal(("# Mine\n", "# W\n"), await ctl.ReadPair("writer", "SKILL.md"));
+        await ctl.RestoreOriginal("writer", "SKILL.md");
+        Assert.Equal("# W\n", File.ReadAllText(host.Remote(".claude/skills/writer/SKILL.md")));
+        Assert.Empty(await ctl.Edited("writer"));
+    }
 }
