@@ -450,6 +450,8 @@ internal class LabWindow : Form
 
     async Task LoadWorkshop()
     {
+        _editor.Text = _original.Text = _note.Text = "";
+        _compare.Panel2Collapsed = true;
         var (ours, others) = await _ctl.Workshop();
         var edited = await _ctl.EditedMany(_ctl.State.Installed.Keys.ToList());
         _tree.BeginUpdate();
