@@ -4,6 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 for lib in user32 shell32; do gcc -shared -fPIC -o /usr/local/lib/lib$lib.so stubs/native/$lib.c; done
 ldconfig
+install -m 755 stubs/windows/cmd.exe /usr/local/bin/cmd.exe
 # The account the tests reach over SSH on 127.0.0.1.
 id stenciltest >/dev/null 2>&1 || useradd -m -s /bin/bash -p '*' stenciltest
 dotnet build Stencil.csproj

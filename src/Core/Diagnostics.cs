@@ -326,10 +326,10 @@ internal static class Diagnostics
             using var p = Process.Start(psi)!;
             var o = p.StandardOutput.ReadToEndAsync();
             var e = p.StandardError.ReadToEndAsync();
-            // Waits at most 30 s for both output streams. A hung ssh (a stalled tunnel, or a host
+            // Waits at most 30 s for both output streams and the exit. A hung ssh (a stalled tunnel, or a host
             // that never answers) cannot block the probe; on timeout the whole process tree is
             // killed and the host is reported as unreachable.
-            await Task.WhenAny(Task.WhenAll(o, e), Task.Delay(30000));
+            await Task.WhenAny(Task.WhenAll(o, e, p.WaitForExitAsync()), Task.Delay(30000));
             if (!p.HasExited)
             {
                 try { p.Kill(entireProcessTree: true); } catch { }

@@ -139,4 +139,24 @@ public class SshTests(SshHost host)
         Assert.Equal("# W\n", File.ReadAllText(host.Remote(".claude/skills/writer/SKILL.md")));
         Assert.Empty(await ctl.Edited("writer"));
     }
+
+    [Fact]
+    public async Task Check_host_reports_claude_skills_and_the_forward_whose_fix_writes_it()
+    {
+        TestHome.Use(TestHome.Fresh("check"));
+        host.Clean();
+        host.Write(".claude/skills/writer/SKILL.md", "# W\n");
+        // The host is this machine: slot 1 keeps the probe's tunnel off the local bridge port it forwards to.
+        Directory.CreateDirectory(Env.AppDir);
+        File.WriteAllText(Path.Combine(Env.AppDir, "server-slots.json"), $"{{\"{host.Name}\":1}}");
+        var h = new Diagnostics.Host(host.Name, "127.0.0.1", SshHost.User, false);
+        var r = await Diagnostics.CheckHost(h, ["writer", "other"]);
+        Assert.True(r.Reachable, r.Error);
+        var checks = r.Checks.ToDictionary(c => c.Id);
+        Assert.Equal(("ok", host.Remote(".local/bin/claude")), (checks["rclaude"].Status, checks["rclaude"].Detail));
+        Assert.Equal((L.T("dg.r.skills.ok", 1), "writer"), (checks["rskills"].Title, checks["rskills"].Detail));
+        Assert.Equal("forward", checks["rforward"].Fix);
+        Assert.True(Diagnostics.AddForward(h.Name));                // the window's fix for "forward"
+        Assert.True(Diagnostics.Hosts().Single(x => x.Name == host.Name).Forward);
+    }
 }
