@@ -20,13 +20,15 @@ public class SshTests(SshHost host)
     {
         using var shop = new Shop();
         var item = shop.Item("writer", 1, new() { ["SKILL.md"] = "# W\n## Use\nold\n", ["data.bin"] = "1" });
-        item["setup"] = new JsonArray("bridge-settings");
+        item["setup"] = new JsonArray("bridge-settings", "illustrator-settings");
         shop.Save();
         var ctl = await OnHost(shop);
         await ctl.Install("writer");
         Assert.Equal("ssh:" + host.Name, ctl.State.Installed["writer"].Where);
         Assert.Equal("# W\n## Use\nold\n", File.ReadAllText(host.Remote(".claude/skills/writer/SKILL.md")));
-        Assert.True(File.Exists(host.Remote(".claude/skills/writer/scripts/local_settings.json")));   // the server's setup step
+        Assert.True(File.Exists(host.Remote(".claude/skills/writer/scripts/local_settings.json")));   // the server's setup steps
+        var adobeToken = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "illustrator-ai", "token.txt"));
+        Assert.Contains("ILLUSTRATOR_AI_TOKEN=" + adobeToken, File.ReadAllText(host.Remote(".claude/skills/writer/.env")));
         Assert.Equal(host.Remote(".claude/skills/writer"), SshHost.Run("readlink", host.Remote(".agents/skills/writer")).Trim());
 
         await ctl.SaveSkillFile("writer", "SKILL.md", "# W\n## Use\nmine\n");
