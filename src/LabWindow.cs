@@ -394,15 +394,15 @@ internal class LabWindow : Form
         Repaint();
     }
 
-    async Task AddHost()
+    Task AddHost()
     {
         var host = _newHost.Text.Trim();
-        if (host.Length == 0) return;
+        if (host.Length == 0) return Task.CompletedTask;
         if (!_ctl.State.ManualHosts.Contains(host)) { _ctl.State.ManualHosts.Add(host); _ctl.State.Save(); }
         _newHost.Clear();
         FillHosts();
         WhereChosen?.Invoke("ssh:" + host);
-        await Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
     void PaintClaude()

@@ -185,9 +185,7 @@ public class CatalogTests
         shop.Catalog["launcher"] = new JsonObject { ["version"] = "99.0.0", ["file"] = "files/Stencil.exe" };
         shop.Save();
         var home = TestHome.Fresh("launcher");
-        var dir = Path.Combine(home, ".local", "share", "Stencil");
-        Directory.CreateDirectory(dir);
-        File.Copy(TestHome.Exe, Path.Combine(dir, "Stencil.exe"));
+        var dir = TestHome.Install(home, TestHome.Exe);
         File.WriteAllText(Path.Combine(dir, "state.json"), new JsonObject { ["server"] = shop.Url, ["code"] = Shop.Code }.ToJsonString());
         try
         {

@@ -20,9 +20,7 @@ public class McpTests
         shop.Item("helper", 1, new() { ["SKILL.md"] = "# Helper\n" }, hidden: true);
         shop.Item("writer", 1, new() { ["SKILL.md"] = "# Writer\n" }, requires: ["helper"]);
         var home = TestHome.Fresh("mcp-host");
-        var dir = Path.Combine(home, ".local", "share", "Stencil");
-        Directory.CreateDirectory(dir);
-        File.Copy(TestHome.Exe, Path.Combine(dir, "Stencil.exe"));
+        var dir = TestHome.Install(home, TestHome.Exe);
         File.WriteAllText(Path.Combine(dir, "state.json"), new JsonObject { ["server"] = shop.Url, ["code"] = Shop.Code, ["autoUpdate"] = false }.ToJsonString());
         try
         {

@@ -25,7 +25,7 @@ public class StartTests
     public void First_start_installs_itself_and_runs_one_instance()
     {
         var home = TestHome.Fresh("start");
-        var installed = Path.Combine(home, ".local", "share", "Stencil", "Stencil.exe");
+        var installed = TestHome.Installed(home);
         try
         {
             using (var first = TestHome.Start(TestHome.Exe, home, ""))

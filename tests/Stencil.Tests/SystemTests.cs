@@ -133,14 +133,13 @@ public class SystemTests
     {
         var newer = typeof(FactAttribute).Assembly.Location;            // file version 2.9.3, above Stencil's
         var home = TestHome.Fresh("newer");
-        var installed = Path.Combine(home, ".local", "share", "Stencil", "Stencil.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
-        File.Copy(newer, installed);
+        var dir = TestHome.Install(home, newer);
+        var installed = TestHome.Installed(home);
         try
         {
             using (var p = TestHome.Start(TestHome.Exe, home, "")) Assert.True(p.WaitForExit(30000));
             Assert.Equal(File.ReadAllBytes(newer), File.ReadAllBytes(installed));
-            Assert.Contains("(уже был)", File.ReadAllText(Path.Combine(Path.GetDirectoryName(installed)!, "log.txt")));
+            Assert.Contains("(уже был)", File.ReadAllText(Path.Combine(dir, "log.txt")));
         }
         finally { TestHome.Kill(home); }
     }

@@ -32,6 +32,18 @@ static class TestHome
         File.Delete(Path.Combine(Env.Home, ".claude.json"));
     }
 
+    /// <summary>Where Stencil installs itself under a HOME (Mono's local application data).</summary>
+    public static string Installed(string home) => Path.Combine(home, ".local", "share", "Stencil", "Stencil.exe");
+
+    /// <summary>Puts a file in place as the installed Stencil.exe of that HOME; returns its folder.</summary>
+    public static string Install(string home, string file)
+    {
+        var exe = Installed(home);
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.Copy(file, exe);
+        return Path.GetDirectoryName(exe)!;
+    }
+
     public static string Exe => Path.Combine(Path.GetDirectoryName(typeof(TestHome).Assembly.Location)!, "Stencil.exe");
 
     /// <summary>Stencil.exe under mono with the given HOME.</summary>
