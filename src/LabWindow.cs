@@ -30,6 +30,7 @@ internal class LabWindow : Form
     readonly FlowLayoutPanel _keyBar = Bar(DockStyle.Top);
     readonly TextBox _code = new() { Width = 220 };
     readonly Label _status = new() { AutoSize = true, Padding = new Padding(0, 6, 12, 0) };
+    readonly LinkLabel _boosty = new() { AutoSize = true, Padding = new Padding(0, 6, 12, 0) };
     readonly Button _moveKey = new(), _launcher = new(), _logout = new();
     readonly ListView _items = List();
     readonly TextBox _details = Box(true);
@@ -131,7 +132,8 @@ internal class LabWindow : Form
         _launcher.Click += (_, _) => Do(() => _ctl.UpdateLauncher(false));
         _logout.Click += (_, _) => _ctl.Logout();
         _moveKey.AutoSize = _launcher.AutoSize = _logout.AutoSize = true;
-        bar.Controls.AddRange([_status, Btn("w.refresh", () => _ctl.Refresh(true)), Btn("w.updateAll", UpdateAll),
+        _boosty.LinkClicked += (_, _) => Do(() => { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_boosty.Text) { UseShellExecute = true }); return Task.CompletedTask; });
+        bar.Controls.AddRange([_status, _boosty, Btn("w.refresh", () => _ctl.Refresh(true)), Btn("w.updateAll", UpdateAll),
             Named(_logout, "w.logout"), Named(_moveKey, "w.moveKey"), _launcher]);
         Columns(_items, ("w.col.title", 200), ("w.col.kind", 130), ("w.col.installed", 70), ("w.col.latest", 70), ("w.col.state", 170));
         _items.SelectedIndexChanged += (_, _) => ShowDetails();
@@ -260,8 +262,9 @@ internal class LabWindow : Form
         BeginInvoke(new Action(() =>
         {
             var text = L.T("stage." + p.Stage) + " " + (int)(p.Pct * 100) + "%";
-            if (_items.Items[id] is { } row) row.SubItems[4].Text = text;
-            else _status.Text = text;
+            // Отчёт, пришедший после конца установки, не затирает «установлен» из перерисовки.
+            if (_items.Items[id] is not { } row) _status.Text = text;
+            else if (_ctl.Busy.ContainsKey(id)) row.SubItems[4].Text = text;
         }));
     }
 
@@ -286,6 +289,8 @@ internal class LabWindow : Form
     {
         _keyBar.Visible = !_ctl.HasCode || _ctl.ErrorKind is "code_invalid" or "code_expired";
         _status.Text = StatusLine();
+        _boosty.Text = _ctl.Catalog?.Boosty;
+        _boosty.Visible = !string.IsNullOrEmpty(_boosty.Text);
         _logout.Visible = _ctl.HasCode;
         _moveKey.Visible = _ctl.ErrorKind == "device_limit";
         _launcher.Visible = _ctl.LauncherUpdate != null;
@@ -300,7 +305,7 @@ internal class LabWindow : Form
             foreach (var i in cat.Items.Where(i => !i.Hidden))
             {
                 _ctl.State.Installed.TryGetValue(i.Id!, out var inst);
-                var row = new ListViewItem([i.LocalTitle ?? i.Id, L.T("kind." + i.Kind), _ctl.InstalledHere(i) ? "r" + inst!.Rev : "", "r" + i.Rev, ItemState(i)])
+                var row = new ListViewItem([i.LocalTitle ?? i.Id, AgentTools.KindName(i.Kind), _ctl.InstalledHere(i) ? "r" + inst!.Rev : "", "r" + i.Rev, ItemState(i)])
                 { Name = i.Id, Tag = i, Group = i.Group != null ? _items.Groups[i.Group] : null, Selected = selected.Contains(i.Id!) };
                 _items.Items.Add(row);
             }

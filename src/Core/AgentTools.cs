@@ -344,7 +344,7 @@ internal class AgentTools(Controller ctl, Action<string?> open)
         ctl.Catalog?.Groups.FirstOrDefault(g => g.Id == i.Group)?.LocalTitle;
 
     /// <summary>Тип элемента на языке пользователя; без перевода - сам тип.</summary>
-    static string KindName(string kind)
+    internal static string KindName(string kind)
     {
         // L.T returns the key itself when there is no translation. In that case the raw kind
         // string is shown instead of "kind.xxx".

@@ -136,7 +136,7 @@ internal static class AgentPipe
                 using var _ = pipe;
                 try
                 {
-                    // leaveOpen is set because the pipe is disposed by the await using above, not
+                    // leaveOpen is set because the pipe is disposed by the using above, not
                     // by the reader.
                     var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, leaveOpen: true);
                     // A client that closes without sending a line is treated as "{}", so the

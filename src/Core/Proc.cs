@@ -14,7 +14,7 @@ internal static class Proc
         var psi = new ProcessStartInfo(file, string.Join(" ", args))
         {
             UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardOutputEncoding = encoding, StandardErrorEncoding = encoding,
         };
         try { return await SshTarget.RunProcess(psi, null, (int)timeout.TotalSeconds); }

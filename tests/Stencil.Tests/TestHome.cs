@@ -25,6 +25,12 @@ static class TestHome
     /// </summary>
     public static void Use(string home)
     {
+        // Without build.sh's temporary HOME the clearing below would delete the user's own folders.
+        if (!Env.Home.StartsWith(Path.GetTempPath()))
+        {
+            Console.Error.WriteLine($"HOME {Env.Home} is not a temporary folder: run the tests with build.sh.");
+            Environment.Exit(1);
+        }
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         foreach (var dir in new[] { ".claude", ".codex", ".agents", ".vscode", ".ssh", "Documents" })
