@@ -86,7 +86,7 @@ namespace Stencil
         internal void Tick(IList<Part> parts, Part root, string craftName, ReferenceModel reference,
             GameObject referenceVisual, bool flight, object craftOwner)
         {
-            if(root == null) root = null;
+            if(root == null && parts != null) foreach(Part part in parts) if(part != null && part.parent == null) { root = part; break; }
             // Called before the pending check so that a source change cancels work for the old
             // source instead of waiting for it.
             ObserveSource(craftOwner, root, reference != null ? (Guid?)reference.Id : null,

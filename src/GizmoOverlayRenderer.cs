@@ -42,8 +42,8 @@ namespace Stencil
             if (!_texture)
             {
                 _texture = new RenderTexture(Size, Size, 24, RenderTextureFormat.ARGB32) { hideFlags = HideFlags.HideAndDontSave, filterMode = FilterMode.Bilinear };
-                if (!_texture.Create()) throw new InvalidOperationException("Could not create gizmo depth target.");
                 _commands = new CommandBuffer { name = "Stencil gizmo self-occlusion" };
+                if (!_texture.Create()) throw new InvalidOperationException("Could not create gizmo depth target.");
             }
             // A lost render texture is recreated, and the frame is forced to render again.
             if (!_texture.IsCreated())

@@ -201,9 +201,9 @@ internal class LabContext : ApplicationContext
         Log.Write("окно закрыто: " + e.CloseReason + (_ctl.State.Background ? ", ухожу в фон" : ""));
         if (!_ctl.State.Background)
         {
-            // Фон выключен — закрытие окна выключает Stencil.
-            if (e.Cancel = !ConfirmExit()) return; // «нет» — окно остаётся на месте
+            // Фон выключен — закрытие окна выключает Stencil; Exit спрашивает один раз.
             Exit();
+            e.Cancel = !_exiting; // «нет» — окно остаётся на месте
             return;
         }
         // Закрыт крестиком или Alt+F4 при включённом фоне — остаёмся в трее.

@@ -410,6 +410,7 @@ namespace Stencil
             Matrix4x4 transformToWorld;
             if (skinned != null)
             {
+                if (skinned.sharedMesh == null) return false;
                 _usedSkins.Add(skinned);
                 Skin state;
                 if (_skins.TryGetValue(skinned, out state)) _used.Add(state.Snapshot);

@@ -139,9 +139,9 @@ internal class Api(string server, string code)
 
         var part = dest + ".part";
         long have = File.Exists(part) ? new FileInfo(part).Length : 0;
-        // A leftover part larger than the expected size cannot be a prefix of this file, so it is
-        // discarded and the download starts over.
-        if (have > size) { File.Delete(part); have = 0; }
+        // A leftover part as large as the expected size or larger leaves no range to ask for, so it
+        // is discarded and the download starts over.
+        if (have >= size) { File.Delete(part); have = 0; }
 
         var req = Request("/files/" + string.Join('/', file.Split('/').Select(Uri.EscapeDataString)));
         if (have > 0) req.Headers.Range = new RangeHeaderValue(have, null);

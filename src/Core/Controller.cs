@@ -69,6 +69,7 @@ partial class Controller
     {
         if (Catalog == null || Analyzing) return;
         Analyzing = true; AnalysisError = null;
+        var where = WhereKey;
         Changed?.Invoke();
         try
         {
@@ -101,7 +102,15 @@ partial class Controller
             AnalysisError = e.Message;
             Log.Write("анализ навыков: " + e.Message);
         }
-        finally { Analyzing = false; Changed?.Invoke(); }
+        finally
+        {
+            Analyzing = false;
+            // Rows or an error of a target the user has left during the scan are dropped.
+            if (where != WhereKey) (Analysis, AnalysisError) = (null, null);
+            Changed?.Invoke();
+        }
+        // The target chosen during the scan is scanned now.
+        if (where != WhereKey) { await Analyze(); return; }
         // This runs after the finally block, so Analyzing is already false and Analysis holds the
         // fresh rows or null on error. AutoAdopt returns early when Analysis is null.
         await AutoAdopt();
@@ -603,9 +612,9 @@ partial class Controller
         if (!Regex.IsMatch(name, "^[a-z0-9][a-z0-9-]{1,62}$")) throw new IOException(L.T("ws.badName"));
         var t = CurrentTarget;
         if ((await t.List()).Contains(name)) throw new IOException(L.T("ws.exists", name));
-        // Newlines are flattened to spaces, because the description sits on a single YAML
-        // front-matter line.
-        var desc = string.IsNullOrWhiteSpace(description) ? L.T("ws.descStub") : description.Trim().Replace("\n", " ");
+        // Line breaks (LF, CRLF or CR) are flattened to spaces, because the description sits on a
+        // single YAML front-matter line.
+        var desc = string.IsNullOrWhiteSpace(description) ? L.T("ws.descStub") : Regex.Replace(description.Trim(), "\r\n?|\n", " ");
         await t.WriteText(name, "SKILL.md", $"---\nname: {name}\ndescription: {desc}\n---\n\n# {name}\n\n{L.T("ws.bodyStub")}\n");
         Log.Write("мастерская: новый навык " + name);
     }
@@ -675,8 +684,9 @@ partial class Controller
             {
                 if (Item(h) is { Hidden: true } hi && RequiredBy(h).Count == 0)
                 {
-                    // Remove is called directly here, not through Remove(id), so removing orphans
-                    // raises no notice.
+                    // A remote one takes RemoveRemote, as in Remove and RemoveRetired. A local one is
+                    // removed directly, not through Remove(id), so removing it raises no notice.
+                    if (SkillTarget.IsRemote(State.Installed[h].Where)) { _ = RemoveRemote(h); continue; }
                     try { _installer.Remove(h); again = true; }
                     catch (IOException e) { ItemErrors[h] = e.Message; }
                 }

@@ -214,7 +214,7 @@ internal static class Diagnostics
         int dport = remotePort;
         // сначала по этой версии хоста целиком (user@host), иначе bare-имя — иначе проброс ляжет в чужой хост-блок
         string hostPart = host.Contains('@') ? host[(host.IndexOf('@') + 1)..] : host;
-        bool matches(string l) { var k = l.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        bool matches(string l) { var k = l.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries);
             return k is { Length: >= 2 } && k[0].Equals("Host", StringComparison.OrdinalIgnoreCase) && k[1].Split(' ').Contains(host); }
         // There is no Host block for the full user@host name, so the bare host name is used
         // instead, and a new block is appended if that is missing too. Example: "dev@box" with
@@ -225,7 +225,7 @@ internal static class Diagnostics
                 File.Copy(SshConfig, SshConfig + ".stencil-backup");
             if (!lines.Any(l =>
             {
-                var k = l.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+                var k = l.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries);
                 return k is { Length: >= 2 } && k[0].Equals("Host", StringComparison.OrdinalIgnoreCase)
                     && Array.Exists(k[1].Split(' '), n => n == hostPart);
             })) { lines.Add(""); lines.Add("Host " + hostPart); }
@@ -233,7 +233,7 @@ internal static class Diagnostics
         }
         int at = lines.FindIndex(l =>
         {
-            var k = l.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            var k = l.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries);
             return k is { Length: >= 2 } && k[0].Equals("Host", StringComparison.OrdinalIgnoreCase) && k[1].Split(' ').Contains(host);
         });
         if (at < 0) return false;

@@ -311,12 +311,12 @@ class Installer(AppState state)
         var backup = Path.Combine(BackupsDir, item.Id, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
         foreach (var rel in plan.Backup)
         {
-            var cur = await t.Read(item.Target, rel);
+            var cur = await t.ReadBytes(item.Target, rel);
             // A file that disappeared since the scan is skipped and not counted.
             if (cur is null) continue;
             var dst = Path.Combine(backup, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(dst));
-            await File.WriteAllTextAsync(dst, cur);
+            await File.WriteAllBytesAsync(dst, cur);
             result.BackedUp++;
         }
         if (result.BackedUp > 0) result.BackupDir = backup;

@@ -303,20 +303,26 @@ internal static class McpHttp
                         l => l[..l.IndexOf(':')].Trim().ToLowerInvariant(), l => l[(l.IndexOf(':') + 1)..].Trim());
                     // A missing or unparsable Content-Length means no body is read.
                     var len = int.TryParse(headers.GetValueOrDefault("content-length"), out var contentLength) ? contentLength : 0;
-                    var body = new byte[len];
+                    // A negative length leaves no boundary for the next request, so the connection closes.
+                    if (len < 0) { await Respond(s, 400, null); return; }
+                    // Without the token the body is read through a small buffer and dropped, so
+                    // nothing is allocated for it.
+                    var authorized = headers.GetValueOrDefault("authorization") == "Bearer " + token;
+                    var body = new byte[authorized ? len : Math.Min(len, 4096)];
                     var read = 0;
                     // ReadAsync may return fewer bytes than asked, so reading continues until the
                     // whole body has arrived or the peer closes.
                     while (read < len)
                     {
-                        var got = await s.ReadAsync(body.AsMemory(read, len - read), ct);
+                        var at = authorized ? read : 0;
+                        var got = await s.ReadAsync(body.AsMemory(at, Math.Min(len - read, body.Length - at)), ct);
                         if (got == 0) return;
                         read += got;
                     }
                     var path = requestLine[1].Split('?')[0];
                     // The body has already been consumed, even for rejected requests, so the next
                     // request on this keep-alive connection starts at a clean boundary.
-                    if (headers.GetValueOrDefault("authorization") != "Bearer " + token)
+                    if (!authorized)
                         await Respond(s, 401, null);
                     else if (requestLine[0] != "POST" || path != "/mcp")
                         await Respond(s, requestLine[0] == "GET" && path == "/mcp" ? 405 : 404, null);
@@ -399,7 +405,7 @@ internal static class McpHttp
                      $"--header 'Authorization: Bearer {Token}'";
         var (code, o, e) = await run(script);
         // Only the last line of stderr is shown, since it usually holds the actual error.
-        if (code != 0) return (e ?? "").Trim().Split('\n').LastOrDefault() ?? "ssh " + code;
+        if (code != 0) return (e ?? "").Trim().Split('\n').LastOrDefault(l => l.Length > 0) ?? "ssh " + code;
         if ((o ?? "").Contains("port-taken"))
         {
             Log.Write($"MCP Stencil: порт {remote} на сервере {host} занят чужим Stencil");

@@ -31,6 +31,8 @@ abstract class SkillTarget
     public abstract Task Delete(string name, IEnumerable<string> rels);
     /// <summary>Текст файла внутри скилла; null — файла нет.</summary>
     public abstract Task<string?> Read(string name, string rel);
+    /// <summary>Байты файла внутри скилла, для резервной копии любого файла; null — файла нет.</summary>
+    public abstract Task<byte[]?> ReadBytes(string name, string rel);
     public abstract Task WriteText(string name, string rel, string text);
     /// <summary>Делает скилл видимым и в ~/.agents/skills (общий путь Codex и opencode): для локальной цели junction, иначе копия. Идемпотентно.</summary>
     public abstract Task ExposeSharedSkill(string name);
@@ -107,6 +109,11 @@ class LocalTarget : SkillTarget
         var p = Path.Combine(_root, name, rel);
         return Task.FromResult(File.Exists(p) ? File.ReadAllText(p) : null);
     }
+    public override Task<byte[]?> ReadBytes(string name, string rel)
+    {
+        var p = Path.Combine(_root, name, rel);
+        return Task.FromResult(File.Exists(p) ? File.ReadAllBytes(p) : null);
+    }
     public override Task WriteText(string name, string rel, string text)
     {
         var p = Path.Combine(_root, name, rel);
@@ -127,7 +134,8 @@ class LocalTarget : SkillTarget
         if (keep) return;
 
         // mklink is a cmd built-in, so it runs through cmd /c. A junction needs no symlink
-        // privilege.
+        // privilege, but its parent folder must exist.
+        Directory.CreateDirectory(_sharedRoot);
         var (code, _, err) = await Proc.Run("cmd", ["/c", "mklink", "/J", Shell.A(shared), Shell.A(src)], TimeSpan.FromSeconds(10), I18n.ProbeOut);
         // Failure with the folder present means the entry already exists, so nothing is copied
         // over it.

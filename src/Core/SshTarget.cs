@@ -212,6 +212,13 @@ internal class SshTarget : SkillTarget
         return r.StartsWith("OK\n") ? r[3..] : null;
     }
 
+    // The bytes travel as base64, so the text decoding of ssh's output leaves them whole.
+    public override async Task<byte[]?> ReadBytes(string name, string rel)
+    {
+        string r = await Run($"f={RootArg(_root, "$HOME/.claude/skills")}/{Q(name)}/{Q(rel)}; [ -f \"$f\" ] && {{ printf 'OK\\n'; base64 \"$f\"; }} || true");
+        return r.StartsWith("OK\n") ? Convert.FromBase64String(r[3..]) : null;
+    }
+
     // Запись = `Write` одного файла через временный файл: никакого экранирования произвольного текста.
     public override async Task WriteText(string name, string rel, string text)
     {

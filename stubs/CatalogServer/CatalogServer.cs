@@ -118,8 +118,10 @@ public sealed class CatalogServer : IDisposable
         using var f = File.OpenRead(local);
         long from = 0;
         var range = req.Headers["Range"];
-        if (range != null && range.StartsWith("bytes=") && long.TryParse(range.Substring("bytes=".Length).TrimEnd('-'), out from) && from < f.Length)
+        if (range != null && range.StartsWith("bytes=") && long.TryParse(range.Substring("bytes=".Length).TrimEnd('-'), out from))
         {
+            // A range that starts at or past the end cannot be served, as in HTTP.
+            if (from >= f.Length) { Json(resp, 416, new JsonObject()); return; }
             resp.StatusCode = 206;
             resp.AddHeader("Content-Range", $"bytes {from}-{f.Length - 1}/{f.Length}");
         }

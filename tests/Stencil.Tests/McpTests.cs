@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -90,6 +91,12 @@ public class McpTests
             var call = Call(7, "stencil_status");
             Assert.Equal(HttpStatusCode.Unauthorized, (await Post(call, null)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Post(call, "wrong")).StatusCode);
+            using (var raw = new TcpClient("127.0.0.1", McpHttp.Port) { ReceiveTimeout = 10000 })
+            {
+                var ask = Encoding.ASCII.GetBytes("POST /mcp HTTP/1.1\r\nContent-Length: -1\r\n\r\n");
+                raw.GetStream().Write(ask, 0, ask.Length);
+                Assert.Equal("HTTP/1.1 400 Bad Request", new StreamReader(raw.GetStream()).ReadLine());
+            }
             var ok = await Post(call, McpHttp.Token);
             Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
             Assert.Equal("called stencil_status", Text((JsonObject)JsonNode.Parse(await ok.Content.ReadAsStringAsync())!));

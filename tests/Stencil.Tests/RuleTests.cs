@@ -20,6 +20,11 @@ public class RuleTests
         Assert.Equal(bytes, File.ReadAllBytes(dest));
         Assert.False(File.Exists(dest + ".part"));
 
+        var whole = Path.Combine(TestHome.Fresh("dl"), "a.zip");
+        File.WriteAllBytes(whole + ".part", bytes);                                 // left whole by a cancel during the hash check
+        await api.Download(item.File!, item.Size, item.Sha256!, whole, null, default);
+        Assert.Equal(bytes, File.ReadAllBytes(whole));
+
         var other = Path.Combine(TestHome.Fresh("dl"), "a.zip");
         File.WriteAllBytes(other + ".part", Enumerable.Repeat((byte)7, 100).ToArray());   // not a prefix of the file
         var e = await Assert.ThrowsAsync<ApiException>(() => api.Download(item.File!, item.Size, item.Sha256!, other, null, default));

@@ -19,7 +19,8 @@ public class SshTests(SshHost host)
     public async Task Skills_are_installed_updated_edited_and_removed_on_the_host()
     {
         using var shop = new Shop();
-        var item = shop.Item("writer", 1, new() { ["SKILL.md"] = "# W\n## Use\nold\n", ["data.bin"] = "1" });
+        shop.Item("helper", 1, new() { ["SKILL.md"] = "# Helper\n" }, hidden: true);
+        var item = shop.Item("writer", 1, new() { ["SKILL.md"] = "# W\n## Use\nold\n", ["data.bin"] = "1" }, requires: ["helper"]);
         item["setup"] = new JsonArray("bridge-settings", "illustrator-settings");
         shop.Save();
         var ctl = await OnHost(shop);
@@ -33,17 +34,21 @@ public class SshTests(SshHost host)
 
         await ctl.SaveSkillFile("writer", "SKILL.md", "# W\n## Use\nmine\n");
         Assert.Equal("# W\n## Use\nmine\n", await ctl.ReadSkillFile("writer", "SKILL.md"));
-        shop.Item("writer", 2, new() { ["SKILL.md"] = "# W\n## Use\nnew\n", ["data.bin"] = "2" });
+        byte[] binary = [0xFF, 0x00, 0xC3, 0x28];                                   // an edited file that is no text
+        File.WriteAllBytes(host.Remote(".claude/skills/writer/data.bin"), binary);
+        shop.Item("writer", 2, new() { ["SKILL.md"] = "# W\n## Use\nnew\n", ["data.bin"] = "2" }, requires: ["helper"]);
         await ctl.Refresh(true);
         await ctl.UpdateAll();
         Assert.Equal(2, ctl.State.Installed["writer"].Rev);
         Assert.Equal("# W\n## Use\nmine\n", File.ReadAllText(host.Remote(".claude/skills/writer/SKILL.md")));
         Assert.Equal("2", File.ReadAllText(host.Remote(".claude/skills/writer/data.bin")));
+        Assert.Equal(binary, File.ReadAllBytes(Assert.Single(Directory.GetFiles(Env.BackupsDir, "data.bin", SearchOption.AllDirectories))));
         Assert.Equal("Use", Assert.Single(Assert.Single(await ctl.Edited("writer")).Note.Sections).Title);
 
         host.Write(".claude/skills/writer/mine.txt", "foreign");
         ctl.Remove("writer");
-        Assert.True(TestHome.Wait(() => !ctl.State.Installed.ContainsKey("writer"), 30));
+        Assert.True(TestHome.Wait(() => ctl.State.Installed.Count == 0, 30));       // the hidden helper goes with it, from the host
+        Assert.False(File.Exists(host.Remote(".claude/skills/helper/SKILL.md")));
         Assert.False(File.Exists(host.Remote(".claude/skills/writer/data.bin")));
         Assert.True(File.Exists(host.Remote(".claude/skills/writer/mine.txt")));
     }
@@ -65,6 +70,10 @@ public class SshTests(SshHost host)
         var ctl = new Controller();
         var notices = new List<string>();
         ctl.Notify += (_, text, _) => notices.Add(text);
+        ctl.SetClaudeWhere("ssh:" + host.Name);
+        ctl.SetClaudeWhere("local");                       // switched back while the host is scanned
+        Assert.True(TestHome.Wait(() => !ctl.Analyzing && ctl.Analysis != null, 30));
+        Assert.All(ctl.Analysis!, a => Assert.Equal("missing", a.Status));
         ctl.SetClaudeWhere("ssh:" + host.Name);
         Assert.True(TestHome.Wait(() => !ctl.Analyzing && ctl.Analysis != null, 30));
         Assert.Equal(["differs:differs:1", "linked:linked:0", "missing:missing:0", "same:same:0"],
