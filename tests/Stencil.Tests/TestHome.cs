@@ -65,8 +65,12 @@ static class TestHome
         return Process.Start(psi)!;
     }
 
-    /// <summary>Ends every Stencil started from this HOME.</summary>
-    public static void Kill(string home) => Process.Start("pkill", $"-f \"{home}\"")!.WaitForExit();
+    /// <summary>Ends every Stencil started from this HOME and waits until they are gone, so none still holds the pipes.</summary>
+    public static void Kill(string home)
+    {
+        Process.Start("pkill", $"-f \"{home}\"")!.WaitForExit();
+        Wait(() => { using var p = Process.Start("pgrep", $"-f \"{home}\"")!; p.WaitForExit(); return p.ExitCode != 0; });
+    }
 
     public static bool Wait(Func<bool> done, int seconds = 30)
     {
