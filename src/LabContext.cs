@@ -385,13 +385,13 @@ internal class LabContext : ApplicationContext
     {
         try
         {
-            // Worked out before the form is closed: a mask is dismissed only when no window is
-            // visible.
-            var dismissMask = _form is not { Visible: true };
+            // Worked out before the form is closed: the new copy starts in the background only when
+            // no window is visible.
+            var background = _form is not { Visible: true };
             // Set before the replacement so that closing events fired during it do not cancel or
             // prompt.
             _exiting = true;
-            SystemIntegration.ReplaceSelfAndRestart(newExe, dismissMask);
+            SystemIntegration.ReplaceSelfAndRestart(newExe, background);
             ExitWatchdog();
             _exiting = true;
             _ctl.Shutdown();

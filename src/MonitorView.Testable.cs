@@ -120,15 +120,15 @@ namespace Stencil {
 			space = Math.Min(space, Math.Max(1.0F, remaining - preview));
 			// The body shrinks to its content, so the returned Height can be less than
 			// panelHeight.
-			float bodyHeight2 = Math.Min(bodyContentHeight, Math.Max(1.0F, remaining - space));
+			float narrowBodyHeight = Math.Min(bodyContentHeight, Math.Max(1.0F, remaining - space));
 			return new MonitorPanelLayout {
-				Width = width, Height = modeTop + space + 6.0F + bodyHeight2 + footerHeight,
+				Width = width, Height = modeTop + space + 6.0F + narrowBodyHeight + footerHeight,
 				PreviewHeight = space, PreviewX = 12.0F, PreviewY = modeTop, PreviewWidth = width - 24.0F,
 				ControlsX = 12.0F, ControlsWidth = width - 24.0F,
 				ModeY = titleHeight + 6.0F + row + 6.0F, BodyY = modeTop + space + 6.0F,
-				FooterY = modeTop + space + 6.0F + bodyHeight2, SliderWidth = width - 24.0F,
-				BodyHeight = bodyHeight2, BodyContentHeight = bodyContentHeight, PickerSize = selector,
-				Scrollable = bodyContentHeight > bodyHeight2 + 0.5F
+				FooterY = modeTop + space + 6.0F + narrowBodyHeight, SliderWidth = width - 24.0F,
+				BodyHeight = narrowBodyHeight, BodyContentHeight = bodyContentHeight, PickerSize = selector,
+				Scrollable = bodyContentHeight > narrowBodyHeight + 0.5F
 			};
 		}
 		public static float NormalizePanelWidth(float value) {

@@ -66,18 +66,18 @@ internal sealed class TrayAppearance : IDisposable
             // Skips reloading when the variant and size are unchanged, which keeps the two-second
             // poll cheap.
             if (_icon is not null && _variant == variant && _size == size) return;
-            var tight = LoadIcon(variant, size);
+            var trayIcon = LoadIcon(variant, size);
             // The window copy is twice the tray size, kept within 32 to 256; for example, a 20 px
             // tray icon gives a 40 px window icon.
             var window = LoadIcon(variant, Math.Clamp(size * 2, 32, 256));
-            var oldTight = _icon;
+            var oldTrayIcon = _icon;
             var oldWindow = WindowIcon;
-            _tray.Icon = tight; _icon = tight; WindowIcon = window;
+            _tray.Icon = trayIcon; _icon = trayIcon; WindowIcon = window;
             _variant = variant; _size = size;
             WindowIconChanged?.Invoke(window);
             // Old icons are disposed only after the tray and listeners hold the new ones, so
             // nothing keeps drawing a disposed icon.
-            oldTight?.Dispose(); oldWindow?.Dispose();
+            oldTrayIcon?.Dispose(); oldWindow?.Dispose();
             Log.Write($"значок трея: {Variant}, {size} px, {dpi} dpi");
         }
         catch (Exception x) when (x is IOException or ArgumentException or InvalidOperationException

@@ -190,7 +190,7 @@ internal class AgentTools(Controller ctl, Action<string?> open)
         var skill = Pult.Skill(i.Id);
         // These are requirements that would come along with this item: not the item itself, not
         // hidden, not yet installed anywhere.
-        var running = ctl.WithRequirements(i.Id)
+        var alsoInstalled = ctl.WithRequirements(i.Id)
             .Where(d => d.Id != i.Id && !d.Hidden && !ctl.State.Installed.ContainsKey(d.Id))
             .Select(d => new { id = d.Id, title = d.LocalTitle })
             .ToList();
@@ -207,7 +207,7 @@ internal class AgentTools(Controller ctl, Action<string?> open)
             files = skill?.Files,
             ClaudeReady = i.Claude,
             requires = VisibleRequires(i),
-            willAlsoInstall = running.Count > 0 ? running : null,
+            willAlsoInstall = alsoInstalled.Count > 0 ? alsoInstalled : null,
             requiredBy = ctl.RequiredBy(i.Id).Select(x => ctl.Item(x)?.LocalTitle ?? x).ToList(),
             installed = inst == null ? null : new { rev = inst.Rev, path = Env.DisplayPath(inst.Path), at = inst.At },
             path = Env.DisplayPath(i.TargetDir),
@@ -318,11 +318,9 @@ internal class AgentTools(Controller ctl, Action<string?> open)
         //запрошенное, но не попавшее в план: уже стоит и не требует обновления
         var skipped = asked?.Where(id => plan.All(p => p.Id != id)).ToList();
         //что сделать после установки - подсказки по видам поставленного
-        var skills = plan.Any(p => p.Kind == "claude-skill");
-        var pyrevit = plan.Any(p => p.Kind == "pyrevit-extension");
         var next = new List<string>();
-        if (skills) next.Add(L.T("mcp.next.skills"));
-        if (pyrevit) next.Add(L.T("mcp.next.pyrevit"));
+        if (plan.Any(p => p.Kind == "claude-skill")) next.Add(L.T("mcp.next.skills"));
+        if (plan.Any(p => p.Kind == "pyrevit-extension")) next.Add(L.T("mcp.next.pyrevit"));
         if (plan.Any(p => p.Kind == "cep-extension")) next.Add(L.T("mcp.next.cep"));
         return new
         {
@@ -378,7 +376,7 @@ internal class AgentTools(Controller ctl, Action<string?> open)
     /// <summary>Описания скиллов из файла пульта; файл перечитывается, только когда сменилось время записи.</summary>
     static class Pult
     {
-        static string? _sha;
+        static string? _stamp;
         static Dictionary<string, SkillDoc> _skills = new();
 
         public record SkillDoc(string? Desc, List<string> Files);
@@ -391,7 +389,7 @@ internal class AgentTools(Controller ctl, Action<string?> open)
                 // The write time in ticks serves as the change stamp. The file is parsed again
                 // only when that stamp differs from the cached one.
                 var stamp = File.GetLastWriteTimeUtc(Env.PultFile).Ticks.ToString();
-                if (stamp != _sha)
+                if (stamp != _stamp)
                 {
                     var skills = new Dictionary<string, SkillDoc>();
                     using (var doc = JsonDocument.Parse(File.ReadAllBytes(Env.PultFile)))
@@ -413,7 +411,7 @@ internal class AgentTools(Controller ctl, Action<string?> open)
                     // succeeds. A parse that fails partway leaves the old cache and the old stamp
                     // in place, so the next call tries again.
                     _skills = skills;
-                    _sha = stamp;
+                    _stamp = stamp;
                 }
                 return _skills.GetValueOrDefault(id);
             }

@@ -207,11 +207,10 @@ internal static class Diagnostics
         {
             // The backup is made only once, before the first rewrite, so it keeps the user's
             // config as it was before any change. Later calls never overwrite it.
-            string wipe = SshConfig + ".stencil-backup";
-            if (!File.Exists(wipe)) File.Copy(SshConfig, wipe);
+            string backupBeforeCleanup = SshConfig + ".stencil-backup";
+            if (!File.Exists(backupBeforeCleanup)) File.Copy(SshConfig, backupBeforeCleanup);
             File.WriteAllLines(SshConfig, lines);
         }
-        int dport = remotePort;
         // сначала по этой версии хоста целиком (user@host), иначе bare-имя — иначе проброс ляжет в чужой хост-блок
         string hostPart = host.Contains('@') ? host[(host.IndexOf('@') + 1)..] : host;
         bool matches(string l) { var k = l.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries);
@@ -244,9 +243,9 @@ internal static class Diagnostics
         string indent = at + 1 < lines.Count && lines[at + 1].StartsWith(" ")
             ? new string(' ', lines[at + 1].Length - lines[at + 1].TrimStart().Length)
             : "    ";
-        lines.Insert(at + 1, $"{indent}RemoteForward {dport} 127.0.0.1:{localPort}");
+        lines.Insert(at + 1, $"{indent}RemoteForward {remotePort} 127.0.0.1:{localPort}");
         File.WriteAllLines(SshConfig, lines);
-        Log.Write($"проброс {dport} → {localPort} добавлен для {host}");
+        Log.Write($"проброс {remotePort} → {localPort} добавлен для {host}");
         return true;
     }
 

@@ -85,11 +85,11 @@ internal static class McpServer
                 case "tools/call":
                     // A missing name or arguments reaches the callback as null despite the !
                     // operators; the callback must handle that.
-                    var taken = await call((string?)p?["name"]!, (p?["arguments"] as JsonObject)!);
+                    var result = await call((string?)p?["name"]!, (p?["arguments"] as JsonObject)!);
                     return Result(id, new JsonObject
                     {
-                        ["content"] = new JsonArray { new JsonObject { ["type"] = "text", ["text"] = taken.Text } },
-                        ["isError"] = taken.IsError,
+                        ["content"] = new JsonArray { new JsonObject { ["type"] = "text", ["text"] = result.Text } },
+                        ["isError"] = result.IsError,
                     });
                 default:
                     return Error(id, -32601, "method not found: " + method);
@@ -143,9 +143,9 @@ internal static class AgentPipe
                     // callback gets a null tool name.
                     var line = await reader.ReadLineAsync(ct) ?? "{}";
                     var req = JsonNode.Parse(line) as JsonObject ?? new JsonObject();
-                    var taken = await call((string?)req["tool"]!, (req["args"] as JsonObject)!);
+                    var result = await call((string?)req["tool"]!, (req["args"] as JsonObject)!);
                     var bytes = Encoding.UTF8.GetBytes(
-                        new JsonObject { ["text"] = taken.Text, ["isError"] = taken.IsError }.ToJsonString(McpServer.Wire) + "\n");
+                        new JsonObject { ["text"] = result.Text, ["isError"] = result.IsError }.ToJsonString(McpServer.Wire) + "\n");
                     await pipe.WriteAsync(bytes, ct);
                     await pipe.FlushAsync(ct);
                 }
@@ -214,8 +214,8 @@ internal static class AgentPipe
                 // The host closed the pipe without answering, which is reported the same way as a
                 // host that is still starting.
                 if (answer is null) return new(L.T("mcp.starting"), true);
-                var taken = JsonNode.Parse(answer);
-                return new((string?)taken?["text"] ?? "", (bool?)taken?["isError"] == true);
+                var reply = JsonNode.Parse(answer);
+                return new((string?)reply?["text"] ?? "", (bool?)reply?["isError"] == true);
             }
             finally { await pipe.DisposeAsync(); }
         }
@@ -381,7 +381,7 @@ internal static class McpHttp
 
     /// <summary>Какие порты Stencil пробрасывает на сервер: MCP, 48884 и порты Adobe.</summary>
     public static IEnumerable<int> ForwardedPorts =>
-        new[] { Port, 48884 }.Concat(Setup.AdobePorts.Values);
+        new[] { Port, Diagnostics.BridgePort }.Concat(Setup.AdobePorts.Values);
 
     public static async Task<string?> ConnectServer(string host, Func<string, Task<(int Code, string Out, string Err)>>? run = null)
     {

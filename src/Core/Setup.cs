@@ -38,7 +38,7 @@ namespace Stencil.Core
                 // nothing on the server.
                 if (AdobeStep(step, "-settings") is { } app) { await AdobeSettingsRemote(t, skill, app); return; }
                 if (step != "bridge-settings") return;
-                var port = RemotePort(t, 48884);
+                var port = RemotePort(t, Diagnostics.BridgePort);
                 var cfg = new Dictionary<string, string>
                 {
                     ["library"] = Path.Combine(Env.FilesDir, "Шаблон АИ").Replace('\\', '/'),
@@ -62,12 +62,12 @@ namespace Stencil.Core
                 "Stencil", "bridge", "token.txt");
             // Without a local bridge token nothing is written, and the caller sees false.
             if (!File.Exists(tokenFile)) return false;
-            var t2 = File.ReadAllText(tokenFile).Trim();
+            var token = File.ReadAllText(tokenFile).Trim();
             // This overwrites the whole .env, replacing any earlier contents with these three
             // keys.
             await t.WriteText(skill, ".env",
                 $"# Записано Stencil: Revit на компьютере доступен через проброс SSH (VS Code), ключ — моста Stencil на компьютере\n"
-                + $"REVIT_AI_URL=http://127.0.0.1:{RemotePort(t, 48884)}\nREVIT_AI_TOKEN={t2}\nREVIT_AI_OUT=~/stencil-out\n");
+                + $"REVIT_AI_URL=http://127.0.0.1:{RemotePort(t, Diagnostics.BridgePort)}\nREVIT_AI_TOKEN={token}\nREVIT_AI_OUT=~/stencil-out\n");
             Log.Write("ключ моста передан на сервер");
             return true;
         }
@@ -168,7 +168,7 @@ namespace Stencil.Core
             {
                 ["library"] = Path.Combine(Env.FilesDir, "Шаблон АИ").Replace('\\', '/'),
                 ["skills"] = Env.SkillsDir.Replace('\\', '/'),
-                ["revit_url"] = "http://localhost:48884",
+                ["revit_url"] = $"http://localhost:{Diagnostics.BridgePort}",
             };
             File.WriteAllText(f, JsonSerializer.Serialize(cfg, new JsonSerializerOptions { WriteIndented = true }));
             Log.Write("записаны настройки моста: " + f);

@@ -10,7 +10,7 @@ namespace Stencil.Core
         /// <summary>
         /// This is the default catalog server used when state.json lacks it.
         /// </summary>
-        public string Server { get; set; } = "https://catalog.example";
+        public string Server { get; set; } = Env.DefaultServer;
         public string Code { get; set; } = "";
         public bool AutoUpdate { get; set; } = true;
         public bool Background { get; set; } = true;
@@ -144,8 +144,8 @@ namespace Stencil.Core
         /// The English text is used only in English mode when it is non-empty. Otherwise Title is
         /// returned, which may be null despite the type.
         /// </summary>
-        [System.Text.Json.Serialization.JsonIgnore] public string LocalTitle => L.En && !string.IsNullOrEmpty(TitleEn) ? TitleEn! : Title!;
-        [System.Text.Json.Serialization.JsonIgnore] public string LocalReplacedBy => L.En && !string.IsNullOrEmpty(ReplacedByEn) ? ReplacedByEn! : ReplacedBy!;
+        [JsonIgnore] public string LocalTitle => L.En && !string.IsNullOrEmpty(TitleEn) ? TitleEn! : Title!;
+        [JsonIgnore] public string LocalReplacedBy => L.En && !string.IsNullOrEmpty(ReplacedByEn) ? ReplacedByEn! : ReplacedBy!;
     }
 
     internal class TagText
@@ -160,7 +160,7 @@ namespace Stencil.Core
         public string? Id { get; set; }
         public string? Title { get; set; }
         public string? TitleEn { get; set; }
-        [System.Text.Json.Serialization.JsonIgnore] public string LocalTitle => L.En && !string.IsNullOrEmpty(TitleEn) ? TitleEn! : Title!;
+        [JsonIgnore] public string LocalTitle => L.En && !string.IsNullOrEmpty(TitleEn) ? TitleEn! : Title!;
         public string? Accent { get; set; }
     }
 
@@ -170,7 +170,7 @@ namespace Stencil.Core
         public string? Date { get; set; }
         public string? Notes { get; set; }
         public string? NotesEn { get; set; }
-        [System.Text.Json.Serialization.JsonIgnore] public string? LocalNotes => L.En && !string.IsNullOrEmpty(NotesEn) ? NotesEn : Notes;
+        [JsonIgnore] public string? LocalNotes => L.En && !string.IsNullOrEmpty(NotesEn) ? NotesEn : Notes;
         public string? File { get; set; }
         public long Size { get; set; }
         public string? Sha256 { get; set; }

@@ -10,7 +10,7 @@ namespace Stencil.Core
         /// This is fixed to the default catalog host, so a different Server setting still goes
         /// through the system proxy.
         /// </summary>
-        static readonly string TailnetHost = new Uri("https://catalog.example").Host;
+        static readonly string TailnetHost = new Uri(Env.DefaultServer).Host;
         IWebProxy systemProxy;
         public StencilProxy(IWebProxy systemProxy) => this.systemProxy = systemProxy;
         static bool Direct(Uri destination) => destination.Host.Equals(TailnetHost, StringComparison.OrdinalIgnoreCase);
