@@ -203,7 +203,7 @@ internal class Api(string server, string code)
     public static async Task<string> Sha256(string path, CancellationToken ct = default)
     {
         using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20, useAsync: true);
-        var hash = await System.Security.Cryptography.SHA256.HashDataAsync(f, ct);
+        var hash = await SHA256.HashDataAsync(f, ct);
         // Lowercase hex is produced so it compares equal to the sha256 string passed into
         // Download.
         return Convert.ToHexString(hash).ToLowerInvariant();

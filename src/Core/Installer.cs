@@ -90,8 +90,8 @@ class Installer(AppState state)
 
         // Папка навыка может оказаться ссылкой наружу. Тогда файлы не трогаем и
         // резервных копий не делаем — только составляем план и храним оригиналы.
-        var link = (string)null;
-        var linked = (Dictionary<string, string>)null;
+        string? link = null;
+        Dictionary<string, string>? linked = null;
         if (item.Kind == "claude-skill")
         {
             var scanned = remote is not null

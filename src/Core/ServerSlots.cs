@@ -98,7 +98,7 @@ namespace Stencil.Core
             // With no token, every slot without a record counts as free ("000"). Otherwise curl
             // probes port mcpLocalPort+i*Step inside the shell loop.
             var cond = token == null ? "000" : $"$({Probe(token, $"$(({mcpLocalPort}+i*{Step}))")})";
-            var script =
+            return
                 $"d=\"{dir}\"; mkdir -p \"$d\"; f=\"$d/slots\"; touch \"$f\"; "
                 // Замок между компьютерами: выбор и запись слота не разойдутся.
                 + "exec 9>>\"$f.lock\"; command -v flock >/dev/null 2>&1 && flock 9; "
@@ -108,7 +108,6 @@ namespace Stencil.Core
                 + $"c={cond}; if [ \"$c\" = 000 ] || [ \"$c\" = 200 ]; then s=$i; break; fi; fi; "
                 + $"i=$((i+1)); done; [ -n \"$s\" ] && printf '%s %s %s\\n' \"$s\" \"$id\" {Q(name)} >> \"$f\"; fi; "
                 + "echo \"slot=$s\"";
-            return script;
         }
 
         /// <summary>

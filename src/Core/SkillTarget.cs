@@ -129,9 +129,8 @@ class LocalTarget : SkillTarget
         var shared = Path.Combine(_sharedRoot, name);
         // A real folder with files at the top level is kept as is, so shared copies are not
         // replaced with a junction.
-        bool keep = Directory.Exists(shared) && new DirectoryInfo(shared).LinkTarget == null
-                    && Directory.GetFiles(shared).Length > 0;
-        if (keep) return;
+        if (Directory.Exists(shared) && new DirectoryInfo(shared).LinkTarget == null
+            && Directory.GetFiles(shared).Length > 0) return;
 
         // mklink is a cmd built-in, so it runs through cmd /c. A junction needs no symlink
         // privilege, but its parent folder must exist.

@@ -222,9 +222,9 @@ internal class SshTarget : SkillTarget
     // Запись = `Write` одного файла через временный файл: никакого экранирования произвольного текста.
     public override async Task WriteText(string name, string rel, string text)
     {
-        string tmp = System.IO.Path.GetTempFileName();
+        string tmp = Path.GetTempFileName();
         // The temp file is deleted even when Write throws.
-        try { await System.IO.File.WriteAllTextAsync(tmp, text); await Write(name, new Dictionary<string, string> { [rel] = tmp }); }
-        finally { System.IO.File.Delete(tmp); }
+        try { await File.WriteAllTextAsync(tmp, text); await Write(name, new Dictionary<string, string> { [rel] = tmp }); }
+        finally { File.Delete(tmp); }
     }
 }

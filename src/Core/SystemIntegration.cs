@@ -148,7 +148,7 @@ static class SystemIntegration
             // the file the launcher ran from is gone.
             link.SetIconLocation(TaskbarIcon.ExportIcon(TrayAppearance.SystemVariant(), Env.InstalledExe), 0);
             link.SetDescription(L.T("shortcut"));
-            ((global::System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(lnk, true);
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(lnk, true);
             // Not reached when Save throws, so the COM object is then left for the finalizer.
             Marshal.ReleaseComObject(link);
         }
@@ -167,14 +167,14 @@ static class SystemIntegration
             var link = (IShellLinkW)new ShellLinkCoClass();
             try
             {
-                ((global::System.Runtime.InteropServices.ComTypes.IPersistFile)link).Load(lnk, 0);
+                ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Load(lnk, 0);
                 var sb = new StringBuilder(1024);
                 link.GetIconLocation(sb, sb.Capacity, out int idx);
                 // Only index 0 with the same path counts as unchanged, so an unchanged shortcut is
                 // neither saved nor announced to the shell.
                 if (idx == 0 && sb.ToString().Equals(iconPath, StringComparison.OrdinalIgnoreCase)) continue;  // уже тот
                 link.SetIconLocation(iconPath, 0);
-                ((global::System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(lnk, true);
+                ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(lnk, true);
                 // SHCNF_PATHW expects a wide string, so the path is marshalled to unmanaged memory
                 // and freed after the call.
                 var p = Marshal.StringToCoTaskMemUni(lnk);                                  // SHCNE_UPDATEITEM | SHCNF_PATHW
