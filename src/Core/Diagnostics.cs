@@ -230,11 +230,8 @@ internal static class Diagnostics
             })) { lines.Add(""); lines.Add("Host " + hostPart); }
             host = hostPart;
         }
-        int at = lines.FindIndex(l =>
-        {
-            var k = l.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries);
-            return k is { Length: >= 2 } && k[0].Equals("Host", StringComparison.OrdinalIgnoreCase) && k[1].Split(' ').Contains(host);
-        });
+        // matches reads host as it stands now, after a switch to the bare name.
+        int at = lines.FindIndex(matches);
         if (at < 0) return false;
         string backup = SshConfig + ".stencil-backup";
         if (File.Exists(SshConfig) && !File.Exists(backup)) File.Copy(SshConfig, backup);
